@@ -126,7 +126,7 @@ public partial class MainWindow : Window
         {
             // Capture is stopped so no clip can be saved while the gate covers the window.
             // OnHotkey also refuses while _updating is set.
-            if (_replay.Armed) { _replay.Stop(); ArmBtn.Content = "Arm"; ArmBtn.Classes.Set("gold", true); SaveBtn.IsVisible = false; StateLabel.Text = "Idle"; }
+            if (_replay.Armed) { _replay.Stop(); ArmBtn.Content = "Arm"; ArmBtn.Classes.Set("gold", true); SaveBtn.IsVisible = false; StateLabel.Text = "Idle"; RecDot.Fill = new SolidColorBrush(Color.FromArgb(64, 255, 255, 255)); }
             UpdateBtn.IsVisible = false;
             UpdateGate.IsVisible = true;
             UpdateGateTitle.Text = "Update required";
@@ -417,8 +417,7 @@ public partial class MainWindow : Window
         if (string.IsNullOrWhiteSpace(_account.ClipperCode)) return;
         // The clipboard hangs off the top level. If there is none, nothing is copied.
         var top = TopLevel.GetTopLevel(this);
-        if (top?.Clipboard is { } cb) await cb.SetTextAsync(_account.ClipperCode);
-        SignMessage.Text = "Clipper ID copied.";
+        if (top?.Clipboard is { } cb) { await cb.SetTextAsync(_account.ClipperCode); SignMessage.Text = "Clipper ID copied."; }
     }
 
     async void OpenUpdate(object? sender, RoutedEventArgs e)
