@@ -198,7 +198,7 @@ public partial class MainWindow : Window
     void SetLength(object? sender, RoutedEventArgs e)
     {
         // Any sender other than L15, L60 or L120 falls through to 30, which is the L30 chip.
-        int n = sender == (object)L15 ? 15 : sender == (object)L60 ? 60 : sender == (object)L120 ? 120 : 30;
+        int n = sender == L15 ? 15 : sender == L60 ? 60 : sender == L120 ? 120 : 30;
         _replay.LengthSeconds = n;
         foreach (var b in new[] { L15, L30, L60, L120 }) b.Classes.Set("on", false);
         ((Button)sender!).Classes.Set("on", true);
@@ -208,7 +208,7 @@ public partial class MainWindow : Window
     void SetFps(object? sender, RoutedEventArgs e)
     {
         // Anything other than F30 or F120 means 60, the default marked in the layout.
-        int n = sender == (object)F30 ? 30 : sender == (object)F120 ? 120 : 60;
+        int n = sender == F30 ? 30 : sender == F120 ? 120 : 60;
         // The value is persisted first, so MarkFps, which reads WinSettings, highlights the new
         // choice.
         WinSettings.SetFps(n);
