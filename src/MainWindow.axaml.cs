@@ -198,21 +198,21 @@ public partial class MainWindow : Window
     void SetLength(object? sender, RoutedEventArgs e)
     {
         // Any sender other than L15, L60 or L120 falls through to 30, which is the L30 chip.
-        int n = sender == L15 ? 15 : sender == L60 ? 60 : sender == L120 ? 120 : 30;
-        _replay.LengthSeconds = n;
+        int seconds = sender == L15 ? 15 : sender == L60 ? 60 : sender == L120 ? 120 : 30;
+        _replay.LengthSeconds = seconds;
         foreach (var b in new[] { L15, L30, L60, L120 }) b.Classes.Set("on", false);
         ((Button)sender!).Classes.Set("on", true);
-        SaveBtn.Content = $"Save last {n}s  ·  F9";
+        SaveBtn.Content = $"Save last {seconds}s  ·  F9";
     }
 
     void SetFps(object? sender, RoutedEventArgs e)
     {
         // Anything other than F30 or F120 means 60, the default marked in the layout.
-        int n = sender == F30 ? 30 : sender == F120 ? 120 : 60;
+        int fps = sender == F30 ? 30 : sender == F120 ? 120 : 60;
         // The value is persisted first, so MarkFps, which reads WinSettings, highlights the new
         // choice.
-        WinSettings.SetFps(n);
-        _replay.ApplyFps(n);
+        WinSettings.SetFps(fps);
+        _replay.ApplyFps(fps);
         MarkFps();
         if (_replay.Armed) StatusLabel.Text = _replay.Status;
     }
