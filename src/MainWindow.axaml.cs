@@ -90,8 +90,7 @@ public partial class MainWindow : Window
         // window from its own clips and flags the permission as seen.
         Activate();
         // Zero is passed when no native handle is available yet.
-        var h = TryGetPlatformHandle()?.Handle ?? IntPtr.Zero;
-        _replay.ExcludeWindow(h);
+        _replay.ExcludeWindow(TryGetPlatformHandle()?.Handle ?? IntPtr.Zero);
         if (!WinSettings.PermissionsDone) WinSettings.MarkPermissionsDone();
     }
 
@@ -416,8 +415,7 @@ public partial class MainWindow : Window
     {
         if (string.IsNullOrWhiteSpace(_account.ClipperCode)) return;
         // The clipboard hangs off the top level. If there is none, nothing is copied.
-        var top = TopLevel.GetTopLevel(this);
-        if (top?.Clipboard is { } cb) { await cb.SetTextAsync(_account.ClipperCode); SignMessage.Text = "Clipper ID copied."; }
+        if (TopLevel.GetTopLevel(this)?.Clipboard is { } cb) { await cb.SetTextAsync(_account.ClipperCode); SignMessage.Text = "Clipper ID copied."; }
     }
 
     async void OpenUpdate(object? sender, RoutedEventArgs e)
